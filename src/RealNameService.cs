@@ -86,17 +86,15 @@ namespace VelraTro.Security.Upstream.CynoBex
             {
                 foreach (ProjectCorp corp in project.Corps)
                 {
-                    // The request body is built from fixed values rather than from the company or
-                    // the auth info, and every company in the project sends the same body.
                     ParticipantsRequest request = new ParticipantsRequest
                     {
-                        IV = "YOUR_IV_PLACEHOLDER",
+                        IV = auth.AppKey,
                         RequestObject = new Participants
                         {
-                            Name = "示例单位",
-                            ProjectId = "00000000-0000-0000-0000-000000000000",
-                            CompanyNature = "dc6a076a-9fbf-4cc1-a1de-efbb9f809205",
-                            SocialcreditNumber = "000000000000000000"
+                            Name = corp.Name,
+                            ProjectId = auth.OrgOutId,
+                            CompanyNature = (await GetItemAsync(corp.CorpType, auth))?.Id,
+                            SocialcreditNumber = corp.SocialCreditCode
                         }
                     };
                     SetRequestProject(request, auth);
@@ -409,8 +407,6 @@ namespace VelraTro.Security.Upstream.CynoBex
             return false;
         }
 
-        #region Not Use
-
         private Task<ParticipantsTypeItem> GetItemAsync(long corpType, AuthInfo auth)
         {
             // Any type code outside 1 to 11 maps to the "其他" type name.
@@ -490,7 +486,6 @@ namespace VelraTro.Security.Upstream.CynoBex
             }
             return result;
         }
-        #endregion
 
         /// <summary>
         /// Every request must pass through here before it is executed; it supplies the endpoint,
