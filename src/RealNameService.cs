@@ -318,7 +318,7 @@ namespace VelraTro.Security.Upstream.CynoBex
                     Message = response.Message,
                     IsSuccessful = response.IsSuccessful,
                     ProviderName = ProviderName
-                }, item.Team);
+                }, item);
                 return response.IsSuccessful;
             }
             return false;
@@ -401,7 +401,7 @@ namespace VelraTro.Security.Upstream.CynoBex
                     Message = response.Message,
                     IsSuccessful = response.IsSuccessful,
                     ProviderName = ProviderName
-                }, item.Team);
+                }, item);
                 return response.IsSuccessful;
             }
             return false;
