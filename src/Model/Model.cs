@@ -13,9 +13,6 @@ namespace VelraTro.Security.Model
 
         public string AppKey { get; set; }
 
-        /// <summary>
-        /// The project's id on the platform.
-        /// </summary>
         public string OrgOutId { get; set; }
     }
 
@@ -73,9 +70,6 @@ namespace VelraTro.Security.Model
 
         public string PhoneNum { get; set; }
 
-        /// <summary>
-        /// The file name of the head photo on the image host.
-        /// </summary>
         public string Mugshot { get; set; }
 
         public IDCard IDCard { get; set; }
@@ -99,9 +93,6 @@ namespace VelraTro.Security.Model
 
         public string Sn { get; set; }
 
-        /// <summary>
-        /// The file name of the clock-in photo on the image host.
-        /// </summary>
         public string FileName { get; set; }
 
         public DateTime Time { get; set; }

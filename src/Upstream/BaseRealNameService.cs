@@ -34,19 +34,10 @@ namespace VelraTro.Security.Upstream
             _capPublisher = capPublisher;
         }
 
-        /// <summary>
-        /// Pushes each company of the projects; each gets its platform id in OutId.
-        /// </summary>
         public abstract Task<bool> PushProjectAsync(IEnumerable<PushProjectRequest> pushProjectRequests, AuthInfo auth);
 
-        /// <summary>
-        /// Pushes the members with their teams; each gets its platform id in OutId.
-        /// </summary>
         public abstract Task<bool> PushPersonnelAsync(IEnumerable<PushPersonnelRequest> request, AuthInfo auth);
 
-        /// <summary>
-        /// Pushes one clock-in.
-        /// </summary>
         public abstract Task<bool> PushAttendAsync(AttendanceItem item, AuthInfo auth);
 
         /// <summary>

@@ -1,7 +1,6 @@
 // Stand-in for the CynoBex real-name platform, which can't be had here: a small web app that keeps
-// everything in memory and speaks the wire format of the back end's requests. Each call is a POST of
-// JSON with IV (the app key) and the call's own data; the answer has Error (0 is success), Message
-// and the new id.
+// everything in memory. Each call is a POST of JSON with IV (the app key) and the call's own data;
+// the answer has Error (0 is success), Message and the new id. Each request body is logged.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -24,18 +23,17 @@ namespace CynoBex
         };
 
         /// <summary>
-        /// What the platform keeps, by kind ("participants", "team", "labour", "staff",
-        /// "attendance") and id.
+        /// What the platform keeps, by "kind/id".
         /// </summary>
         private static readonly ConcurrentDictionary<string, JsonNode> Records = new ConcurrentDictionary<string, JsonNode>();
 
         public static void Main(string[] args)
         {
-            WebApplicationBuilder builder = WebApplication.CreateBuilder(args);
-            WebApplication app = builder.Build();
+            WebApplication app = WebApplication.CreateBuilder(args).Build();
             string appKey = app.Configuration["AppKey"];
+            ILogger logger = app.Logger;
 
-            app.MapPost("/participants/types", async (HttpRequest request, ILogger<Program> logger) =>
+            app.MapPost("/participants/types", async (HttpRequest request) =>
             {
                 JsonNode body = await ReadAsync(request, logger);
                 string refusal = Refusal(body, appKey, (string)body?["ProjectId"]);
@@ -52,43 +50,42 @@ namespace CynoBex
                 answer["Items"] = items;
                 return answer;
             });
-            app.MapPost("/participants", (HttpRequest request, ILogger<Program> logger) => KeepAsync(request, logger, appKey, "participants", "ParticipantsId", null, null));
-            app.MapPost("/team", (HttpRequest request, ILogger<Program> logger) => KeepAsync(request, logger, appKey, "team", "TeamId", "ParticipantsId", new[] { "participants" }));
-            app.MapPost("/labour", (HttpRequest request, ILogger<Program> logger) => KeepAsync(request, logger, appKey, "labour", "LabourId", "TeamId", new[] { "team" }));
-            app.MapPost("/staff", (HttpRequest request, ILogger<Program> logger) => KeepAsync(request, logger, appKey, "staff", "StaffId", "TeamId", new[] { "team" }));
-            app.MapPost("/attendance", (HttpRequest request, ILogger<Program> logger) => KeepAsync(request, logger, appKey, "attendance", null, "PersonnelId", new[] { "labour", "staff" }));
-            app.Run();
-        }
-
-        /// <summary>
-        /// Keeps the request's object when its owner, named by ownerField, is one of the kinds
-        /// given; answers the new id under idName.
-        /// </summary>
-        private static async Task<JsonObject> KeepAsync(HttpRequest request, ILogger logger, string appKey, string kind, string idName, string ownerField, string[] ownerKinds)
-        {
-            JsonNode body = await ReadAsync(request, logger);
-            JsonNode record = body?["RequestObject"];
-            string refusal = Refusal(body, appKey, (string)record?["ProjectId"]);
-            if (refusal is null && ownerField != null)
+            // kind, the name of the answer's id, the field that names the owner, the owner's kinds
+            (string, string, string, string[])[] calls =
             {
-                string owner = (string)record[ownerField];
-                if (owner is null || !Array.Exists(ownerKinds, ownerKind => Records.ContainsKey($"{ownerKind}/{owner}")))
+                ("participants", "ParticipantsId", null, null),
+                ("team", "TeamId", "ParticipantsId", new[] { "participants" }),
+                ("labour", "LabourId", "TeamId", new[] { "team" }),
+                ("staff", "StaffId", "TeamId", new[] { "team" }),
+                ("attendance", null, "PersonnelId", new[] { "labour", "staff" })
+            };
+            foreach ((string kind, string idName, string ownerField, string[] ownerKinds) in calls)
+            {
+                app.MapPost($"/{kind}", async (HttpRequest request) =>
                 {
-                    refusal = $"unknown {ownerField}: {owner}";
-                }
+                    JsonNode body = await ReadAsync(request, logger);
+                    JsonNode record = body?["RequestObject"];
+                    string refusal = Refusal(body, appKey, (string)record?["ProjectId"]);
+                    string owner = refusal is null && ownerField != null ? (string)record[ownerField] : null;
+                    if (refusal is null && ownerField != null && !Array.Exists(ownerKinds, ownerKind => Records.ContainsKey($"{ownerKind}/{owner}")))
+                    {
+                        refusal = $"unknown {ownerField}: {owner}";
+                    }
+                    if (refusal != null)
+                    {
+                        return Answer(1, refusal);
+                    }
+                    string id = Guid.NewGuid().ToString();
+                    Records[$"{kind}/{id}"] = record.DeepClone();
+                    JsonObject answer = Answer(0, "ok");
+                    if (idName != null)
+                    {
+                        answer[idName] = id;
+                    }
+                    return answer;
+                });
             }
-            if (refusal != null)
-            {
-                return Answer(1, refusal);
-            }
-            string id = Guid.NewGuid().ToString();
-            Records[$"{kind}/{id}"] = record.DeepClone();
-            JsonObject answer = Answer(0, "ok");
-            if (idName != null)
-            {
-                answer[idName] = id;
-            }
-            return answer;
+            app.Run();
         }
 
         private static string Refusal(JsonNode body, string appKey, string projectId)

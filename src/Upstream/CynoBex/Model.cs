@@ -11,9 +11,6 @@ namespace VelraTro.Security.Upstream.CynoBex.Model
 
         public string ProjectId { get; set; }
 
-        /// <summary>
-        /// The id of the platform's participant type.
-        /// </summary>
         public string CompanyNature { get; set; }
 
         public string SocialcreditNumber { get; set; }
@@ -74,9 +71,6 @@ namespace VelraTro.Security.Upstream.CynoBex.Model
 
         public string IDCardFileBack { get; set; }
 
-        /// <summary>
-        /// 0 when the labourer has left, else 1.
-        /// </summary>
         public int OutStatus { get; set; }
     }
 
@@ -119,9 +113,6 @@ namespace VelraTro.Security.Upstream.CynoBex.Model
 
         public string IDCardFileBack { get; set; }
 
-        /// <summary>
-        /// 0 when the staff member has left, else 1.
-        /// </summary>
         public int OutStatus { get; set; }
     }
 

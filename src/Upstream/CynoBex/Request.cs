@@ -28,15 +28,9 @@ namespace VelraTro.Security.Upstream.CynoBex.Request
         [JsonIgnore]
         public abstract string Path { get; }
 
-        /// <summary>
-        /// The app key.
-        /// </summary>
         public string IV { get; set; }
     }
 
-    /// <summary>
-    /// A call that carries one object.
-    /// </summary>
     public abstract class RequestBase<T> : RequestBase
     {
         public T RequestObject { get; set; }
