@@ -35,12 +35,7 @@ namespace CynoBex
 
             app.MapPost("/participants/types", async (HttpRequest request) =>
             {
-                JsonNode body = await ReadAsync(request, logger);
-                string refusal = Refusal(body, appKey, (string)body?["ProjectId"]);
-                if (refusal != null)
-                {
-                    return Answer(1, refusal);
-                }
+                await ReadAsync(request, logger);
                 JsonArray items = new JsonArray();
                 for (int index = 0; index < TypeNames.Length; index++)
                 {
@@ -65,7 +60,7 @@ namespace CynoBex
                 {
                     JsonNode body = await ReadAsync(request, logger);
                     JsonNode record = body?["RequestObject"];
-                    string refusal = Refusal(body, appKey, (string)record?["ProjectId"]);
+                    string refusal = (string)body?["IV"] != appKey ? "wrong app key" : string.IsNullOrEmpty((string)record?["ProjectId"]) ? "no ProjectId" : null;
                     string owner = refusal is null && ownerField != null ? (string)record[ownerField] : null;
                     if (refusal is null && ownerField != null && !Array.Exists(ownerKinds, ownerKind => Records.ContainsKey($"{ownerKind}/{owner}")))
                     {
@@ -86,15 +81,6 @@ namespace CynoBex
                 });
             }
             app.Run();
-        }
-
-        private static string Refusal(JsonNode body, string appKey, string projectId)
-        {
-            if ((string)body?["IV"] != appKey)
-            {
-                return "wrong app key";
-            }
-            return string.IsNullOrEmpty(projectId) ? "no ProjectId" : null;
         }
 
         private static async Task<JsonNode> ReadAsync(HttpRequest request, ILogger logger)
