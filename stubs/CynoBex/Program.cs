@@ -61,10 +61,13 @@ namespace CynoBex
                     JsonNode body = await ReadAsync(request, logger);
                     JsonNode record = body?["RequestObject"];
                     string refusal = (string)body?["IV"] != appKey ? "wrong app key" : string.IsNullOrEmpty((string)record?["ProjectId"]) ? "no ProjectId" : null;
-                    string owner = refusal is null && ownerField != null ? (string)record[ownerField] : null;
-                    if (refusal is null && ownerField != null && !Array.Exists(ownerKinds, ownerKind => Records.ContainsKey($"{ownerKind}/{owner}")))
+                    if (refusal is null && ownerField != null)
                     {
-                        refusal = $"unknown {ownerField}: {owner}";
+                        string owner = (string)record[ownerField];
+                        if (!Array.Exists(ownerKinds, ownerKind => Records.ContainsKey($"{ownerKind}/{owner}")))
+                        {
+                            refusal = $"unknown {ownerField}: {owner}";
+                        }
                     }
                     if (refusal != null)
                     {
