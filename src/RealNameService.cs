@@ -255,7 +255,7 @@ namespace VelraTro.Security.Upstream.CynoBex
             }
 
             // Only the first entry of a comma- or semicolon-separated photograph list is used.
-            if (item.IDCard.HasVal() && item.IDCard.Photograph.Split(',', ';')[0].HasVal())
+            if (item.IDCard.HasVal() && (item.IDCard.Photograph?.Split(',', ';')[0]).HasVal())
             {
                 avatar = await GetFileBase64StringByUrl(item.IDCard.Photograph?.Split(',', ';')[0].ImageAbsoluteUri(), new Size(100, 100));
             }
@@ -293,7 +293,7 @@ namespace VelraTro.Security.Upstream.CynoBex
                 Address = item.IDCard?.Address,
                 Issuing = item.IDCard?.Authority,
                 DateStart = item.IDCard?.DurationOfValidity?.Split('-')[0].Replace(".", @"-"),
-                DateEnd = item.IDCard?.DurationOfValidity?.Split('-')[1].Replace(".", @"-"),
+                DateEnd = item.IDCard?.DurationOfValidity?.Split('-').ElementAtOrDefault(1)?.Replace(".", @"-"),
                 HeadFile = head.HasVal() ? head : avatar,
                 AvatarFile = avatar.HasVal() ? avatar : head,
                 IDCardFile = idBack,
@@ -341,7 +341,7 @@ namespace VelraTro.Security.Upstream.CynoBex
                 head = await GetFileBase64StringByUrl(item.Mugshot.ImageAbsoluteUri(), new Size(100, 100));
             }
 
-            if (item.IDCard.HasVal() && item.IDCard.Photograph.Split(',', ';')[0].HasVal())
+            if (item.IDCard.HasVal() && (item.IDCard.Photograph?.Split(',', ';')[0]).HasVal())
             {
                 avatar = await GetFileBase64StringByUrl(item.IDCard.Photograph?.Split(',', ';')[0].ImageAbsoluteUri(), new Size(100, 100));
             }
@@ -377,7 +377,7 @@ namespace VelraTro.Security.Upstream.CynoBex
                 Address = item.IDCard?.Address,
                 Issuing = item.IDCard?.Authority,
                 DateStart = item.IDCard?.DurationOfValidity?.Split('-')[0].Replace(".", @"-"),
-                DateEnd = item.IDCard?.DurationOfValidity?.Split('-')[1].Replace(".", @"-"),
+                DateEnd = item.IDCard?.DurationOfValidity?.Split('-').ElementAtOrDefault(1)?.Replace(".", @"-"),
                 HeadFile = head.HasVal() ? head : avatar,
                 IDCardFile = idBack,
                 IDCardFileBack = idFront,

@@ -11,7 +11,7 @@ namespace VelraTro.Security.Tests
 {
     public class PushTests
     {
-        private static object Member(string name, int identityType, string mugshot = "head.jpg")
+        private static object Member(string name, int identityType, string mugshot = "head.jpg", string photograph = "card.jpg;old.jpg", string validity = "2015.06.01-2035.06.01")
         {
             return new
             {
@@ -27,8 +27,8 @@ namespace VelraTro.Security.Tests
                     Gender = 2,
                     Nation = 3,
                     Birth = new DateTime(1990, 1, 1),
-                    DurationOfValidity = "2015.06.01-2035.06.01",
-                    Photograph = "card.jpg;old.jpg",
+                    DurationOfValidity = validity,
+                    Photograph = photograph,
                     IDCopies = new[] { "back.jpg", "front.jpg" }
                 }
             };
@@ -78,6 +78,7 @@ namespace VelraTro.Security.Tests
                 Assert.Equal(new[] { "labour-2", "staff-3", "labour-4" }, answer["items"].Select(item => (string)item["outId"]));
                 Assert.Equal(new[] { "team-1", "labour-2", "staff-3", "labour-4" },
                     backEnd.Published.Messages.Select(message => (string)message.Content["Entity"]["OutId"]));
+                Assert.True((bool)(await backEnd.PostAsync("/personnel", new[] { Member("赵六", 2, null, null, ""), Member("钱七", 1, null, null, "长期") }))["result"]);
             }
         }
 
