@@ -230,11 +230,10 @@ namespace VelraTro.Security.Upstream.CynoBex
                     IsSuccessful = response.IsSuccessful,
                     ProviderName = ProviderName
                 }, item.Team);
-                // The team id is returned even when the push failed, so the caller caches whatever
-                // the response held for that team.
-                return response.TeamId;
+                // A failed push keeps the team's existing id, which the caller caches for the team.
+                return item.Team.OutId;
             }
-            return string.Empty;
+            return item.Team.OutId;
         }
 
         private async Task<bool> PushLabourAsync(PushPersonnelRequest item, AuthInfo auth)

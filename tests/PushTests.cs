@@ -15,7 +15,7 @@ namespace VelraTro.Security.Tests
         {
             return new
             {
-                Team = new { Id = 7, Name = "钢筋班" },
+                Team = new { Id = 7, Name = "钢筋班", OutId = "team-0" },
                 IdentityType = identityType,
                 CorpOutId = "participants-2",
                 PositionName = "钢筋工",
@@ -104,7 +104,7 @@ namespace VelraTro.Security.Tests
         {
             using (BackEnd backEnd = new BackEnd())
             {
-                backEnd.Platform.Refused.UnionWith(new[] { "participants", "attendance" });
+                backEnd.Platform.Refused.UnionWith(new[] { "participants", "team", "attendance" });
                 backEnd.Platform.Unanswered.Add("labour");
 
                 JObject project = await backEnd.PostAsync("/project", Project(("甲", "CODE-A", 9), ("乙", "CODE-B", 6)));
@@ -116,7 +116,7 @@ namespace VelraTro.Security.Tests
 
                 JObject personnel = await backEnd.PostAsync("/personnel", new[] { Member("张三", 2), Member("王五", 2) });
                 Assert.False((bool)personnel["result"]);
-                Assert.Single(backEnd.Platform.Sent("labour"));
+                Assert.Equal("team-0", Assert.Single(backEnd.Platform.Sent("labour"))["RequestObject"]["TeamId"]);
                 Assert.Equal(2, backEnd.Published.Messages.Count);
 
                 JObject attendance = await backEnd.PostAsync("/attendance", new { IdentityType = 1, ProjectPersonnelOutId = "staff-3", FileName = "clock.jpg", Time = DateTime.Now });
