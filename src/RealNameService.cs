@@ -230,9 +230,8 @@ namespace VelraTro.Security.Upstream.CynoBex
                     IsSuccessful = response.IsSuccessful,
                     ProviderName = ProviderName
                 }, item.Team);
-                // A failed push keeps the team's existing id, which the caller caches for the team.
-                return item.Team.OutId;
             }
+            // A failed or unanswered push keeps the team's existing id, which the caller caches for the team.
             return item.Team.OutId;
         }
 
