@@ -101,7 +101,7 @@ namespace VelraTro.Security.Upstream.CynoBex
                     ParticipantsResponse response;
                     using (HttpClient client = _clientFactory.CreateClient(ProviderName))
                     {
-                        response = await client.ExecuteAsyc<ParticipantsResponse>(request, JsonSettings);
+                        response = await client.ExecuteAsync<ParticipantsResponse>(request, JsonSettings);
                     }
 
                     // A missing response is counted as a failure but is not written back, so
@@ -180,7 +180,7 @@ namespace VelraTro.Security.Upstream.CynoBex
             AttendanceResponse response;
             using (HttpClient client = _clientFactory.CreateClient(ProviderName))
             {
-                response = await client.ExecuteAsyc<AttendanceResponse>(request, JsonSettings);
+                response = await client.ExecuteAsync<AttendanceResponse>(request, JsonSettings);
             }
             // The result is written back only on success; a failed attendance upload leaves no
             // record and just returns false.
@@ -215,7 +215,7 @@ namespace VelraTro.Security.Upstream.CynoBex
             TeamResponse response;
             using (HttpClient client = _clientFactory.CreateClient(ProviderName))
             {
-                response = await client.ExecuteAsyc<TeamResponse>(request, JsonSettings);
+                response = await client.ExecuteAsync<TeamResponse>(request, JsonSettings);
             }
             if (response.HasVal())
             {
@@ -302,7 +302,7 @@ namespace VelraTro.Security.Upstream.CynoBex
             SetRequestProject(request, auth);
             using (HttpClient client = _clientFactory.CreateClient(ProviderName))
             {
-                response = await client.ExecuteAsyc<LabourResponse>(request, JsonSettings);
+                response = await client.ExecuteAsync<LabourResponse>(request, JsonSettings);
             }
             if (response.HasVal())
             {
@@ -385,7 +385,7 @@ namespace VelraTro.Security.Upstream.CynoBex
             SetRequestProject(request, auth);
             using (HttpClient client = _clientFactory.CreateClient(ProviderName))
             {
-                response = await client.ExecuteAsyc<StaffResponse>(request, JsonSettings);
+                response = await client.ExecuteAsync<StaffResponse>(request, JsonSettings);
             }
             if (response.HasVal())
             {
@@ -473,7 +473,7 @@ namespace VelraTro.Security.Upstream.CynoBex
                 ParticipantsTypeResponse response;
                 using (HttpClient client = _clientFactory.CreateClient(ProviderName))
                 {
-                    response = await client.ExecuteAsyc<ParticipantsTypeResponse>(request, JsonSettings);
+                    response = await client.ExecuteAsync<ParticipantsTypeResponse>(request, JsonSettings);
                 }
                 if (response.HasVal() && response.IsSuccessful && response.Items.HasVal())
                 {
@@ -487,7 +487,7 @@ namespace VelraTro.Security.Upstream.CynoBex
 
         /// <summary>
         /// Every request must pass through here before it is executed; it supplies the endpoint,
-        /// the logger and the service provider that ExecuteAsyc relies on.
+        /// the logger and the service provider that ExecuteAsync relies on.
         /// </summary>
         private void SetRequestProject(RequestBase request, AuthInfo auth)
         {

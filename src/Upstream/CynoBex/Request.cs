@@ -77,7 +77,7 @@ namespace VelraTro.Security.Upstream.CynoBex.Request
         /// Posts the request as JSON and reads the answer; null when the platform cannot be reached
         /// or does not answer with JSON.
         /// </summary>
-        public static async Task<T> ExecuteAsyc<T>(this HttpClient client, RequestBase request, JsonSerializerSettings settings)
+        public static async Task<T> ExecuteAsync<T>(this HttpClient client, RequestBase request, JsonSerializerSettings settings)
             where T : class
         {
             Uri uri = new Uri(request.EndPointBaseUri, request.Path);
