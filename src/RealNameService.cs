@@ -525,12 +525,11 @@ namespace VelraTro.Security.Upstream.CynoBex
                     }
                 }
             }
-            Size _size = size.Value;
             // Re-encoding to JPEG happens only when a target size is given, so quality has no
             // effect without one.
-            if (bytes.HasVal() && 0 < bytes.Length && !_size.Equals(Size.Empty))
+            if (bytes.HasVal() && 0 < bytes.Length && !size.Value.Equals(Size.Empty))
             {
-                using (Image img = bytes.Zoom(_size))
+                using (Image img = bytes.Zoom(size.Value))
                 {
                     bytes = img.ToBytes(ImageFormat.Jpeg, quality);
                 }
