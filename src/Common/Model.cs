@@ -142,7 +142,7 @@ namespace VelraTro.Model
             ImageCodecInfo codec = ImageCodecInfo.GetImageEncoders().First(encoder => encoder.FormatID == format.Guid);
             using (EncoderParameters parameters = new EncoderParameters(1))
             {
-                parameters.Param[0] = new EncoderParameter(Encoder.Quality, (long)quality);
+                parameters.Param[0] = new EncoderParameter(Encoder.Quality, quality);
                 using (MemoryStream stream = new MemoryStream())
                 {
                     image.Save(stream, codec, parameters);
