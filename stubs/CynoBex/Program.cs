@@ -31,11 +31,10 @@ namespace CynoBex
         {
             WebApplication app = WebApplication.CreateBuilder(args).Build();
             string appKey = app.Configuration["AppKey"];
-            ILogger logger = app.Logger;
 
             app.MapPost("/participants/types", async (HttpRequest request) =>
             {
-                await ReadAsync(request, logger);
+                await ReadAsync(request, app.Logger);
                 JsonArray items = new JsonArray();
                 for (int index = 0; index < TypeNames.Length; index++)
                 {
@@ -58,7 +57,7 @@ namespace CynoBex
             {
                 app.MapPost($"/{kind}", async (HttpRequest request) =>
                 {
-                    JsonNode body = await ReadAsync(request, logger);
+                    JsonNode body = await ReadAsync(request, app.Logger);
                     JsonNode record = body?["RequestObject"];
                     string refusal = (string)body?["IV"] != appKey ? "wrong app key" : string.IsNullOrEmpty((string)record?["ProjectId"]) ? "no ProjectId" : null;
                     if (refusal is null && ownerField != null)
